@@ -22,7 +22,7 @@ internal sealed class DeepSkySettings
     }
     public bool IncludeUnknownMagnitude = true;
     public Dictionary<DeepSkyCatalog.CatalogKind, bool> Catalogs { get; } = Enum.GetValues<DeepSkyCatalog.CatalogKind>()
-        .Where(kind => kind != DeepSkyCatalog.CatalogKind.Unknown)
+        .Where(kind => kind != DeepSkyCatalog.CatalogKind.All)
         .ToDictionary(kind => kind, _ => true);
     public Dictionary<string, TypeStyle> Styles { get; } = new(StringComparer.Ordinal);
 
@@ -45,7 +45,7 @@ internal sealed class DeepSkySettings
                 _ => (1.0f, 0.35f, w),
             };
             // Add throws on a duplicate type code.
-            Styles.Add(DeepSkyCatalog.Types[i].code, new TypeStyle(red, green, blue));
+            Styles.Add(DeepSkyCatalog.Types[i].Abbreviation, new TypeStyle(red, green, blue));
         }
     }
 

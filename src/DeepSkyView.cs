@@ -59,7 +59,7 @@ internal static class DeepSkyView {
 	private static readonly ImInputString SearchBuffer = new(256);
 	private static readonly List<MultipleStarCatalog.Target> Targets = [];
 	private static readonly TypeControl[] TypeControls = DeepSkyCatalog.Types
-		.Select(type => new TypeControl(type.Code, type.Name))
+		.Select(type => new TypeControl(type.Abbreviation, type.Label))
 		.ToArray();
 	/// <summary>
 	/// Only these controls get a ring style row in the options table.

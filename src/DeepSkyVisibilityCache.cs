@@ -36,7 +36,7 @@ internal sealed class DeepSkyVisibilityCache
         // every current style.
         for (var index = 0; index < _types.Length; index++)
         {
-            var style = settings.Styles[DeepSkyCatalog.Types[index].Code];
+            var style = settings.Styles[DeepSkyCatalog.Types[index].Abbreviation];
             // The cutoff is rounded to 2 decimals so tiny slider moves don't force a rebuild.
             // Disabled types store 0 so their cutoff is ignored.
             var current = (style.Enabled, style.Enabled ? Math.Round(style.MagnitudeCutoff, 2) : 0);

@@ -83,7 +83,7 @@ internal static class IAUConstellationsRenderer
             var decDeg = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
             var con = parts[2];
 
-            var dir = StarDirectionConverter.RaDecToDirection(raDeg, decDeg);
+            var dir = StarDirectionConverter.RaDecToDirection(raDeg / 15.0, decDeg);
 
             // Consecutive points with the same constellation code are joined. When the code
             // changes, a new polyline starts, so no segment crosses between constellations.
