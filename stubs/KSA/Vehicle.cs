@@ -209,8 +209,9 @@ public sealed class PowerConsumer(Watts consumed) : ModuleBase
         return true;
     }
 
+    /// <summary>Saved as active while requested or running (a patched update can run it unrequested).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override SaveDataBase GetSaveData() => new SaveData { Active = LightIsActive };
+    public override SaveDataBase GetSaveData() => new SaveData { Active = LightIsActive || _switchedOn };
 
     /// <summary>Restores the request from saved data.</summary>
     public void ApplySaveData(SaveDataBase data)
