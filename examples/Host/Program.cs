@@ -8,6 +8,8 @@
 //          --telescope           the vehicle carries the telescope part (120 W, 3 s aperture door)
 //          --charge KWH          battery charge of the 10 kWh battery (default full; 0 = empty)
 //          --stars PATH          a star binary to load into the game's star technique
+//          --generate CSV        make a star binary from a CSV catalog with the mod's generator
+//                                (default options) and load it, e.g. examples/Host/stars.csv
 //          --frames N            frames to run once loading settles, before the actions (default 2)
 //          --mod PATH            the mod assembly (default: src/bin/<Configuration>/net10.0/OhMyStars.dll)
 // Actions: --click LABEL_OR_ID  --toggle LABEL  --type ID TEXT  --set ID VALUE  --choose COMBO ITEM
@@ -25,7 +27,7 @@ double ra = 5.588, dec = -5.39, chargeKwh = -1;
 float fov = 60f;
 bool telescope = false;
 int frames = 2;
-string? starsPath = null, modPath = null;
+string? starsPath = null, modPath = null, generateCsv = null;
 var actions = new List<string[]>();
 
 try
@@ -42,6 +44,7 @@ try
             case "--telescope": telescope = true; break;
             case "--charge": chargeKwh = Number(); break;
             case "--stars": starsPath = Next(); break;
+            case "--generate": generateCsv = Next(); break;
             case "--frames": frames = (int)Number(); break;
             case "--mod": modPath = Next(); break;
             case "--click" or "--toggle" or "--wait": actions.Add([args[i], Next()]); break;
@@ -54,7 +57,7 @@ try
 catch (Exception ex) when (ex is ArgumentException or FormatException)
 {
     Console.Error.WriteLine(ex.Message);
-    Console.Error.WriteLine("Arguments: [--ra H] [--dec D] [--fov D] [--telescope] [--charge KWH] [--stars PATH] [--frames N] [--mod PATH]");
+    Console.Error.WriteLine("Arguments: [--ra H] [--dec D] [--fov D] [--telescope] [--charge KWH] [--stars PATH] [--generate CSV] [--frames N] [--mod PATH]");
     Console.Error.WriteLine("           then actions: --click L | --toggle L | --type ID TEXT | --set ID V | --choose COMBO ITEM | --mouse X Y | --close-viewport | --wait N");
     return 2;
 }
@@ -75,16 +78,25 @@ var scene = Game.CreateScene(new SceneOptions
     Telescope = telescope,
     BatteryChargeJoules = chargeKwh >= 0 ? chargeKwh * 3.6e6 : null,
 });
+
+// The loader's part: load the assembly, create the [StarMapMod] class, call its load method.
+var mod = ModLoader.LoadFrom(modPath);
+Console.WriteLine($"Host: loaded {mod.ModType.FullName} from {modPath}");
+if (generateCsv is not null)
+{
+    // The generator is the mod's public API; the host reaches it by reflection, as it loads the mod.
+    var generator = mod.ModType.Assembly.GetType("OhMyStars.StarBinaryGenerator", throwOnError: true)!;
+    var options = Activator.CreateInstance(mod.ModType.Assembly.GetType("OhMyStars.GeneratorOptions", throwOnError: true)!);
+    starsPath ??= Path.Combine(Path.GetTempPath(), "OhMyStars-host-stars.bin");
+    var written = generator.GetMethod("GenerateBinary")!.Invoke(null, [generateCsv, starsPath, options, null]);
+    Console.WriteLine($"Host: generated {written} stars from {generateCsv} -> {starsPath}");
+}
 if (starsPath is not null)
 {
     var technique = new InstancedStarTechnique();
     Console.WriteLine($"Host: loaded {technique.LoadBinary(starsPath)} stars from {starsPath}");
     KSA.Program.StarTechnique = technique;
 }
-
-// The loader's part: load the assembly, create the [StarMapMod] class, call its load method.
-var mod = ModLoader.LoadFrom(modPath);
-Console.WriteLine($"Host: loaded {mod.ModType.FullName} from {modPath}");
 mod.AllModsLoaded();
 
 Settle();
