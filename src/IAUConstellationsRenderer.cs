@@ -19,13 +19,11 @@ internal static class IAUConstellationsRenderer
         }
     }
 
-    /// <summary>
-    /// Init appends without clearing, so each call adds the file's segments again.
-    /// </summary>
     private static readonly List<Segment> segments = new();
 
     public static void Init()
     {
+        segments.Clear();
         var path = ModPaths.Combine(
             "lines_in_20.txt"
         );
