@@ -64,7 +64,7 @@ internal static class SkyCulturesRenderer
             var aligned = StellariumRenderer.ApplyAlignment(shifted);
             if (hidden || double3.Dot(aligned, direction) < minDot) continue;
             var ego = aligned * SkyRadius;
-            if (!camera.IsPointWithinFov(ego) || !StellariumRenderer.IsVisibleFromCamera(ego)) continue;
+            if (!camera.IsPointWithinFov(ego) || !StellariumRenderer.IsVisibleFromCamera(ego, camera)) continue;
             var screen = camera.EgoToScreen(ego);
             targets.Add(new MultipleStarCatalog.Target(candidate.Id, screen.X, screen.Y));
         }

@@ -29,7 +29,8 @@ internal static unsafe class StellariumRenderer
     /// </summary>
     public static float2? OverlayOffsetOverride;
 
-    // The camera of the overlay being drawn; the main camera outside DrawOverlaySet.
+    // The camera of the overlay drawn last, so picks between frames test the view their targets
+    // came from; the main camera before any overlay.
     private static Camera? _overlayCamera;
 
     /// <summary>
@@ -69,9 +70,9 @@ internal static unsafe class StellariumRenderer
     /// between the camera and the point: the segment from the camera (the EGO origin) to the point
     /// passes inside the body's sphere.
     /// </summary>
-    public static bool IsVisibleFromCamera(double3 ego)
+    public static bool IsVisibleFromCamera(double3 ego, Camera? view = null)
     {
-        if ((_overlayCamera ?? Program.MainCamera) is not { } camera) return true;
+        if ((view ?? _overlayCamera ?? Program.MainCamera) is not { } camera) return true;
         if (double3.Dot(ego, camera.GetForwardEcl()) <= 0) return false;
         if (Program.ControlledVehicle?.Parent is not { } body) return true;
         var center = camera.EclToEgo(body.GetPositionEcl());
@@ -92,16 +93,9 @@ internal static unsafe class StellariumRenderer
         SkyLabelRenderer.Begin(origin, size);
         var center = new double3(0, 0, 0);
         _overlayCamera = camera;
-        try
-        {
-            IAUConstellationsRenderer.Draw(drawList, camera, center, SkyRadius);
-            DeepSkyView.DrawOverlay(drawList, camera, center, SkyRadius);
-            MultipleStarView.DrawOverlay(drawList, camera, center, SkyRadius);
-            SkyLabelRenderer.Draw(drawList);
-        }
-        finally
-        {
-            _overlayCamera = null;
-        }
+        IAUConstellationsRenderer.Draw(drawList, camera, center, SkyRadius);
+        DeepSkyView.DrawOverlay(drawList, camera, center, SkyRadius);
+        MultipleStarView.DrawOverlay(drawList, camera, center, SkyRadius);
+        SkyLabelRenderer.Draw(drawList);
     }
 }

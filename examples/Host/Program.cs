@@ -11,6 +11,8 @@
 //          --generate CSV        make a star binary from a CSV catalog with the mod's generator
 //                                (default options) and load it, e.g. examples/Host/stars.csv
 //          --frames N            frames to run once loading settles, before the actions (default 2)
+//          --ego                 print the mod's EgoTransform.TryVehicleToEgo for the vehicle, seen
+//                                from the main camera and from a camera at the planet's centre
 //          --mod PATH            the mod assembly (default: src/bin/<Configuration>/net10.0/OhMyStars.dll)
 // Actions: --click LABEL_OR_ID  --toggle LABEL  --type ID TEXT  --set ID VALUE  --choose COMBO ITEM
 //          --mouse X Y (move and left-click)  --close-viewport  --wait N (run N frames)
@@ -25,7 +27,7 @@ const int ActionFrameCap = 600;
 
 double ra = 5.588, dec = -5.39, chargeKwh = -1;
 float fov = 60f;
-bool telescope = false;
+bool telescope = false, ego = false;
 int frames = 2;
 string? starsPath = null, modPath = null, generateCsv = null;
 var actions = new List<string[]>();
@@ -42,6 +44,7 @@ try
             case "--dec": dec = Number(); break;
             case "--fov": fov = (float)Number(); break;
             case "--telescope": telescope = true; break;
+            case "--ego": ego = true; break;
             case "--charge": chargeKwh = Number(); break;
             case "--stars": starsPath = Next(); break;
             case "--generate": generateCsv = Next(); break;
@@ -57,7 +60,7 @@ try
 catch (Exception ex) when (ex is ArgumentException or FormatException)
 {
     Console.Error.WriteLine(ex.Message);
-    Console.Error.WriteLine("Arguments: [--ra H] [--dec D] [--fov D] [--telescope] [--charge KWH] [--stars PATH] [--generate CSV] [--frames N] [--mod PATH]");
+    Console.Error.WriteLine("Arguments: [--ra H] [--dec D] [--fov D] [--telescope] [--charge KWH] [--stars PATH] [--generate CSV] [--frames N] [--ego] [--mod PATH]");
     Console.Error.WriteLine("           then actions: --click L | --toggle L | --type ID TEXT | --set ID V | --choose COMBO ITEM | --mouse X Y | --close-viewport | --wait N");
     return 2;
 }
@@ -98,6 +101,17 @@ if (starsPath is not null)
     KSA.Program.StarTechnique = technique;
 }
 mod.AllModsLoaded();
+if (ego)
+{
+    // The mod's public call, made as another mod would make it.
+    var toEgo = mod.ModType.Assembly.GetType("OhMyStars.EgoTransform", throwOnError: true)!.GetMethod("TryVehicleToEgo")!;
+    var atPlanet = new Camera(new int2(1920, 1080)) { PositionEcl = scene.Planet.GetPositionEcl() };
+    foreach (var (name, camera) in new[] { ("main camera", scene.Camera), ("camera at the planet's centre", atPlanet) })
+    {
+        object?[] call = [scene.Vehicle, camera, scene.Planet, null];
+        Console.WriteLine($"Host: TryVehicleToEgo(vehicle, {name}) = {toEgo.Invoke(null, call)}, ego {call[3]}");
+    }
+}
 
 Settle();
 for (int f = 0; f < frames; f++) Game.RunFrame(mod, Dt);

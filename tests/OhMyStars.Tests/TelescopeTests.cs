@@ -194,6 +194,8 @@ public class TelescopeTests
     {
         // Aimed at Castor B, 2" from Castor A.
         using var harness = Telescope(7.576723, 31.889195);
+        // The main view looks the other way, so the picks must test the telescope's own view.
+        harness.Scene.Camera.LookAt(-GalacticPlane.RaDecToEcliptic(7.576723, 31.889195), new double3(0, 0, 1));
         harness.Check(Power, true);
         harness.Check("Crosshair", true);
         harness.Frames(185);
