@@ -62,10 +62,11 @@ internal sealed class MultipleStarCatalog
 
         while (!parser.EndOfData)
         {
+            long line = parser.LineNumber;
             string[] fields = parser.ReadFields()
                 ?? throw new InvalidDataException("Missing catalog row.");
             if (fields.Length != header.Length)
-                throw new InvalidDataException($"Incorrect catalog field count at line {parser.LineNumber}.");
+                throw new InvalidDataException($"Incorrect catalog field count at line {line}.");
             // The ID must be positive and unique. HashSet.Add returns false for a repeat.
             if (!long.TryParse(fields[columns["oms_id"]], out long omsId)
                 || omsId <= 0
@@ -148,6 +149,7 @@ internal sealed class MultipleStarCatalog
                 throw new InvalidDataException("Invalid definitively-correct systems header.");
             while (!review.EndOfData)
             {
+                long line = review.LineNumber;
                 string[] row = review.ReadFields()
                     ?? throw new InvalidDataException("Missing system review row.");
                 // NumberStyles.None rejects signs, spaces and separators. The row must name a
@@ -158,7 +160,7 @@ internal sealed class MultipleStarCatalog
                     || star["system_id"] != row[0] || star["wds_id"] != row[1]
                     || string.IsNullOrWhiteSpace(row[2])
                     || !definitives.Add(id))
-                    throw new InvalidDataException($"Invalid or duplicate definitively-correct primary at line {review.LineNumber}.");
+                    throw new InvalidDataException($"Invalid or duplicate definitively-correct primary at line {line}.");
             }
         }
 
