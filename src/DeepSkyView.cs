@@ -220,8 +220,9 @@ internal static class DeepSkyView {
 	}
 
 	private static void DrawOverlayControls() {
-		if (OhMyStarsWindow.DrawCustomButton("Show deep sky objects", Settings.ShowHighlightCircles)) Settings.ShowHighlightCircles = !Settings.ShowHighlightCircles;
-		bool changed = ImGui.Checkbox("Show enabled rings / outlines even when this tab / window is closed", ref Settings.AlwaysShow);
+		bool changed = OhMyStarsWindow.DrawCustomButton("Show deep sky objects", Settings.ShowHighlightCircles);
+		if (changed) Settings.ShowHighlightCircles = !Settings.ShowHighlightCircles;
+		changed |= ImGui.Checkbox("Show enabled rings / outlines even when this tab / window is closed", ref Settings.AlwaysShow);
 		changed |= ImGui.Checkbox("Show nebula outlines", ref Settings.ShowNebulaOutlines);
 		if (Settings.ShowNebulaOutlines) DeepSkyOutlineRenderer.DrawStatus(_catalog);
 		changed |= ImGui.Checkbox("Include unknown magnitude (no V or B)", ref Settings.IncludeUnknownMagnitude);
@@ -256,8 +257,7 @@ internal static class DeepSkyView {
 			ImGui.TableNextRow();
 			ImGui.TableNextColumn();
 			var allTypes = Settings.AllTypesEnabled;
-			changed |= ImGui.Checkbox("All object types##DeepSkyAllTypes", ref allTypes);
-			if (changed) {
+			if (ImGui.Checkbox("All object types##DeepSkyAllTypes", ref allTypes)) {
 				Settings.AllTypesEnabled = allTypes;
 				changed = true;
 			}
