@@ -9,11 +9,6 @@ namespace OhMyStars;
 internal static class SkyCulturesRenderer
 {
     /// <summary>
-    /// Curated stars are placed on this sphere around the camera before projection.
-    /// </summary>
-    private const double SkyRadius = 1.0e13;
-
-    /// <summary>
     /// Stars more than this angle from the pick direction are skipped before projection.
     /// </summary>
     private const double PickConeDegrees = 60;
@@ -63,7 +58,7 @@ internal static class SkyCulturesRenderer
                 distance is > 0 ? (float)(1 / distance.Value) : 0f, observer, out var hidden);
             var aligned = StellariumRenderer.ApplyAlignment(shifted);
             if (hidden || double3.Dot(aligned, direction) < minDot) continue;
-            var ego = aligned * SkyRadius;
+            var ego = aligned * StellariumRenderer.SkyRadius;
             if (!camera.IsPointWithinFov(ego) || !StellariumRenderer.IsVisibleFromCamera(ego, camera)) continue;
             var screen = camera.EgoToScreen(ego);
             targets.Add(new MultipleStarCatalog.Target(candidate.Id, screen.X, screen.Y));

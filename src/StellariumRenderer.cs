@@ -14,7 +14,7 @@ internal static unsafe class StellariumRenderer
     /// Sky points are placed on a sphere of this radius (metres) around the camera, far beyond any
     /// body the camera can be near, so the occlusion test treats them as infinitely far.
     /// </summary>
-    private const double SkyRadius = 1.0e13;
+    internal const double SkyRadius = 1.0e13;
 
     public static float alignmentRotationXDegrees;
     public static float alignmentRotationYDegrees;
