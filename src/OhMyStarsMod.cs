@@ -34,11 +34,12 @@ public sealed class OhMyStarsMod
         OhMyStarsWindow.Draw();
         if (Program.MainCamera is { } camera)
         {
-            OhMyStarsWindow.PickFromMouse(camera);
             var viewport = ImGui.GetMainViewport();
             var origin = viewport == ImGuiViewport.NullPtr ? new float2(0, 0) : viewport->Pos;
             var size = viewport == ImGuiViewport.NullPtr ? ImGui.GetIO().DisplaySize : viewport->Size;
             StellariumRenderer.DrawOverlaySet(ImGui.GetBackgroundDrawList(), camera, origin, size);
+            // Picks from the targets this overlay just collected, before the telescope's overlay replaces them.
+            OhMyStarsWindow.PickFromMouse(camera);
         }
         TelescopeView.DrawViewportOverlay();
         DeepSkyView.FlushPendingSettings();

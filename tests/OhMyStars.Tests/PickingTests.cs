@@ -28,7 +28,7 @@ public class PickingTests
     [Fact]
     public void ClickInTheSkySelectsTheStarPrimaryOrObjectOfTheDisplayShown()
     {
-        using var harness = new ModHarness(ModHarness.LookingAt(5.588, -5.39));
+        using var harness = new ModHarness(ModHarness.LookingAt(5.588, -5.39, telescope: true));
         // The main viewport starts away from the display corner: picks must use the same frame as the overlay.
         ImGuiHost.SetDisplay(new float2(200, 100), new float2(1920, 1080));
         harness.Do(ImGuiHost.Click("Stars"));
@@ -49,6 +49,10 @@ public class PickingTests
         harness.Check("Sky picker", true);
         harness.Do(ImGuiHost.Click("Multi"));
         harness.Check("Highlight multi star systems", true);
+        // The telescope viewport is drawn too: the main view's click still picks from the main view.
+        harness.Check("Telescope Main Power", true);
+        harness.Frames(200);
+        Assert.NotNull(ViewportRegistry.SecondaryOwner);
         harness.Scene.Camera.LookAt(GalacticPlane.RaDecToEcliptic(7.576631, 31.888278), new double3(0, 0, 1));
         harness.Frames();
         ClickSky(harness, Screen(7.576631, 31.888278) + new float2(3, 3));
