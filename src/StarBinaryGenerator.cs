@@ -211,7 +211,7 @@ namespace OhMyStars
         /// Builds a unit vector from RA/Dec in equatorial axes, then converts it to ecliptic.
         /// Example: ra 0, dec 0 gives (1, 0, 0) before the conversion.
         /// </summary>
-        private static Brutal.Numerics.double3 DirectionFromRaDec(double raRad, double decRad)
+        internal static Brutal.Numerics.double3 DirectionFromRaDec(double raRad, double decRad)
         {
             double cosDec = Math.Cos(decRad);
             var equatorial = new Brutal.Numerics.double3(

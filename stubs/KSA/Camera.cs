@@ -29,8 +29,6 @@ public sealed class Camera
     public Vehicle? FollowTarget { get; private set; }
 
     public double3 GetForwardEcl() => _forward;
-    public double3 GetUpEcl() => _up;
-    public double3 GetRightEcl() => _right;
 
     public void SetFieldOfView(float degrees) => FieldOfView = Math.Clamp(degrees, 1e-4f, 179f);
 

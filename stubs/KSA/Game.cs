@@ -29,15 +29,8 @@ public static class Program
         set => _starStarTechnique = value;
     }
 
-    public static int MaskedStarCount { get; private set; }
-    public static int MaskRefreshCount { get; private set; }
-
-    /// <summary>Refreshes which star sprites the given star bodies hide (bookkeeping only).</summary>
-    public static void MaskStars(List<StellarBody> stars)
-    {
-        MaskedStarCount = stars.Count;
-        MaskRefreshCount++;
-    }
+    /// <summary>Refreshes which star sprites the given star bodies hide; the stand-in draws no sprites.</summary>
+    public static void MaskStars(List<StellarBody> stars) { }
 
     internal static void Reset()
     {
@@ -46,7 +39,6 @@ public static class Program
         EditorFlag = false;
         MainCamera = new Camera(new int2(1920, 1080));
         _starStarTechnique = null;
-        MaskedStarCount = MaskRefreshCount = 0;
     }
 }
 
@@ -70,12 +62,8 @@ public sealed record SceneOptions
     /// <summary>Where the main camera (and the vehicle's boresight) looks, ecliptic axes.</summary>
     public double3 LookEcl { get; init; } = new(1, 0, 0);
     public float FieldOfViewDegrees { get; init; } = 60f;
-    public int2 Framebuffer { get; init; } = new(1920, 1080);
     /// <summary>Adds the telescope part (template HubbleTube_Prefab_MainTube, connector _connector1).</summary>
     public bool Telescope { get; init; }
-    public float TelescopeWatts { get; init; } = 120f;
-    public float DoorSeconds { get; init; } = 3f;
-    public double BatteryCapacityJoules { get; init; } = 10 * 3.6e6;
     /// <summary>Battery charge; null = full.</summary>
     public double? BatteryChargeJoules { get; init; }
 }
@@ -87,9 +75,11 @@ public static class Game
 {
     public const double AstronomicalUnit = 1.495978707e11, MetersPerParsec = 3.085677581491367e16;
     public const double EarthRadius = 6_371_000, OrbitAltitude = 400_000;
+    private const double BatteryCapacityJoules = 10 * 3.6e6;
+    private const float TelescopeWatts = 120f, DoorSeconds = 3f;
+    private static readonly int2 Framebuffer = new(1920, 1080);
 
     public static int Frame { get; private set; }
-    public static double Time { get; private set; }
 
     /// <summary>Clears the game, the viewports and the UI state.</summary>
     public static void Reset()
@@ -100,7 +90,6 @@ public static class Game
         InstancedStarTechnique.ObserverOverrideParsecs = null;
         ImGuiHost.Reset();
         Frame = 0;
-        Time = 0;
     }
 
     /// <summary>An Earth-sized planet at 1 AU; the controlled vehicle 400 km above it on the side
@@ -116,26 +105,26 @@ public static class Game
         var vehicle = new Vehicle("Vehicle", planet, look * (EarthRadius + OrbitAltitude)) { BoresightEcl = look, UpEcl = up };
 
         var bus = vehicle.AddPart(new Part("Bus"));
-        var battery = bus.Modules.Add(new Battery(new Joules(options.BatteryCapacityJoules),
-            new Joules(Math.Clamp(options.BatteryChargeJoules ?? options.BatteryCapacityJoules, 0, options.BatteryCapacityJoules))));
+        var battery = bus.Modules.Add(new Battery(new Joules(BatteryCapacityJoules),
+            new Joules(Math.Clamp(options.BatteryChargeJoules ?? BatteryCapacityJoules, 0, BatteryCapacityJoules))));
         Part? telescope = null;
         PowerConsumer? consumer = null;
         KeyframeAnimationModule? door = null;
         if (options.Telescope)
         {
             telescope = vehicle.AddPart(new Part("HubbleTube_Prefab_MainTube"));
-            consumer = telescope.Modules.Add(new PowerConsumer(new Watts(options.TelescopeWatts)));
-            door = telescope.Modules.Add(new KeyframeAnimationModule(options.DoorSeconds));
+            consumer = telescope.Modules.Add(new PowerConsumer(new Watts(TelescopeWatts)));
+            door = telescope.Modules.Add(new KeyframeAnimationModule(DoorSeconds));
             telescope.AddConnector("_connector0");
             telescope.AddConnector("_connector1");
         }
 
-        var camera = new Camera(options.Framebuffer, options.FieldOfViewDegrees);
+        var camera = new Camera(Framebuffer, options.FieldOfViewDegrees);
         camera.LookAt(look, up);
         camera.SetFollow(vehicle, defaultOrientationCentered: false, resetMode: false);
         Program.MainCamera = camera;
         Program.ControlledVehicle = vehicle;
-        ImGuiHost.SetDisplay(new float2(0, 0), new float2(options.Framebuffer.X, options.Framebuffer.Y));
+        ImGuiHost.SetDisplay(new float2(0, 0), new float2(Framebuffer.X, Framebuffer.Y));
 
         Universe.Stars.Clear();
         Universe.Stars.Add(new StellarBody("Sol", 0, new double3(0, 0, 0)));
@@ -152,13 +141,12 @@ public static class Game
         Program.ControlledVehicle?.Update(dt);
         Program.MainCamera.UpdateFollow();
         ViewportRegistry.UpdateCameras();
-        ImGuiHost.NewFrame((float)dt);
+        ImGuiHost.NewFrame();
         mod?.BeforeGui();
         DrawViewportWindow();
         mod?.AfterGui();
         ImGuiHost.EndFrame();
         Frame++;
-        Time += dt;
     }
 
     private static void DrawViewportWindow()

@@ -11,7 +11,6 @@ public enum ImGuiCond { None = 0, Always = 1, Once = 2, FirstUseEver = 4, Appear
 public enum ImGuiDir { None = -1, Left, Right, Up, Down }
 public enum ImGuiMouseButton { Left, Right, Middle }
 [Flags] public enum ImGuiHoveredFlags { None = 0 }
-[Flags] public enum ImGuiWindowFlags { None = 0, NoResize = 1, NoCollapse = 2, AlwaysAutoResize = 4, NoTitleBar = 8 }
 [Flags] public enum ImGuiTableFlags { None = 0, Borders = 1, RowBg = 2, SizingFixedFit = 4, SizingStretchProp = 8 }
 [Flags] public enum ImGuiTableColumnFlags { None = 0, WidthStretch = 1, WidthFixed = 2 }
 [Flags] public enum ImGuiColorEditFlags { None = 0, NoInputs = 1, NoLabel = 2 }
@@ -87,7 +86,6 @@ public sealed class ImGuiIO
     public float2 DisplaySize = new(1920, 1080);
     public float2 MousePos;
     public bool WantCaptureMouse;
-    public float DeltaTime = 1f / 60f;
 }
 
 public sealed class ImGuiStyle
@@ -149,8 +147,6 @@ public readonly struct ImDrawListPtr
         List.Add("circle-filled", [center], radius, col, 0, null);
     public void AddCircleFilled(float2 center, float radius, ImColor8 col, int segments = 0) =>
         List.Add("circle-filled", [center], radius, col, 0, null);
-    public void AddRect(float2 min, float2 max, ImColor8 col, float rounding = 0f, float thickness = 1f) =>
-        List.Add("rect", [min, max], 0, col, thickness, null);
     public void AddRectFilled(float2 min, float2 max, ImColor8 col, float rounding = 0f) =>
         List.Add("rect-filled", [min, max], 0, col, 0, null);
     public void AddText(float2 pos, ImColor8 col, string text) =>
@@ -181,18 +177,10 @@ internal sealed class DrawListRecorder(string name)
 public static unsafe class ImGui
 {
     // ---- windows ----
-    public static bool Begin(string name, ImGuiWindowFlags flags = ImGuiWindowFlags.None) { UiState.BeginWindow(name); return true; }
-    public static bool Begin(string name, ref bool open, ImGuiWindowFlags flags = ImGuiWindowFlags.None)
-    {
-        UiState.BeginWindow(name);
-        return true;
-    }
+    public static bool Begin(string name) { UiState.BeginWindow(name); return true; }
     public static void End() => UiState.EndWindow();
-    public static void SetNextWindowSize(float2 size, ImGuiCond cond = ImGuiCond.None) => UiState.NextWindowSize = size;
     public static void SetNextWindowPos(float2 pos, ImGuiCond cond = ImGuiCond.None) => UiState.NextWindowPos = pos;
     public static void SetWindowSize(string name, ref float2 size, ImGuiCond cond = ImGuiCond.None) => UiState.Window(name).Size = size;
-    public static float2 GetWindowPos() => UiState.Current.Pos;
-    public static float2 GetWindowSize() => UiState.Current.Size;
     public static ImDrawListPtr GetWindowDrawList() => new(UiState.Current.DrawList);
     public static ImDrawListPtr GetForegroundDrawList() => new(UiState.Foreground);
     public static ImDrawListPtr GetBackgroundDrawList() => new(UiState.Background);
@@ -209,9 +197,7 @@ public static unsafe class ImGui
     public static void AlignTextToFramePadding() { }
     public static void SetNextItemWidth(float width) => UiState.NextItemWidth = width;
     public static float GetCursorPosX() => UiState.Current.CursorX;
-    public static float GetCursorPosY() => UiState.Current.CursorY;
     public static void SetCursorPosX(float x) => UiState.Current.CursorX = x;
-    public static void SetCursorPosY(float y) => UiState.Current.CursorY = y;
     public static float2 GetCursorScreenPos() => UiState.Current.Pos + new float2(UiState.Current.CursorX, UiState.Current.CursorY);
     public static float2 GetContentRegionAvail()
     {
@@ -230,8 +216,6 @@ public static unsafe class ImGui
         UiState.StyleColorDepth -= count;
         if (UiState.StyleColorDepth < 0) UiState.Problem("PopStyleColor popped more than was pushed");
     }
-    public static void PushID(string id) => UiState.IdDepth++;
-    public static void PopID() => UiState.IdDepth--;
 
     /// <summary>Fixed glyphs: 7 x 13 px at the default 13 px font size; text after '\n' starts a new line.</summary>
     public static float2 CalcTextSize(string text)
@@ -248,7 +232,6 @@ public static unsafe class ImGui
     public static void TextWrapped(string text) => UiState.TextItem(text);
     public static void TextWrapped(ImString text) => UiState.TextItem((string)text);
     public static void TextColored(float4 color, string text) => UiState.TextItem(text);
-    public static void TextDisabled(string text) => UiState.TextItem(text);
     public static void SetTooltip(string text) => UiState.Emit("[Tooltip] " + text);
 
     // ---- widgets ----
@@ -380,6 +363,6 @@ public static unsafe class ImGui
     // ---- mouse ----
     public static bool IsItemHovered(ImGuiHoveredFlags flags = ImGuiHoveredFlags.None) => UiState.MouseInLastItem();
     public static bool IsMouseClicked(ImGuiMouseButton button, bool repeat = false) => button == ImGuiMouseButton.Left && UiState.MouseClicked;
-    public static bool IsMouseDown(ImGuiMouseButton button) => button == ImGuiMouseButton.Left && (UiState.MouseClicked || UiState.MouseHeld);
+    public static bool IsMouseDown(ImGuiMouseButton button) => button == ImGuiMouseButton.Left && UiState.MouseClicked;
     public static float2 GetMousePos() => UiState.IO.MousePos;
 }

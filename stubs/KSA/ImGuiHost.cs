@@ -24,7 +24,6 @@ public sealed class UiAction(UiActionKind kind, string target, string? value)
 /// back what each frame showed.</summary>
 public static class ImGuiHost
 {
-    public static int FrameCount => UiState.FrameCount;
     /// <summary>This frame's lines: one per widget, indented two spaces per window/combo level.</summary>
     public static IReadOnlyList<string> Transcript => UiState.Transcript;
     public static string TranscriptText => string.Join("\n", UiState.Transcript);
@@ -33,8 +32,6 @@ public static class ImGuiHost
     public static IEnumerable<DrawCommand> DrawCommandsOf(string list) => UiState.Commands.Where(c => c.List == list);
     /// <summary>Unbalanced push/pop or begin/end calls seen this frame.</summary>
     public static IReadOnlyList<string> Problems => UiState.Problems;
-    public static IReadOnlyList<UiAction> PendingActions => UiState.Actions;
-    public static bool HasPendingActions => UiState.Actions.Count > 0;
 
     public static UiAction Click(string target) => Queue(new(UiActionKind.Click, target, null));
     public static UiAction Toggle(string target) => Queue(new(UiActionKind.Toggle, target, null));
@@ -44,10 +41,8 @@ public static class ImGuiHost
     public static UiAction Choose(string combo, string item) => Queue(new(UiActionKind.Choose, combo, item));
     public static void ClearActions() => UiState.Actions.Clear();
 
-    public static void SetMousePosition(float2 position) => UiState.IO.MousePos = position;
     /// <summary>Moves the mouse and presses the left button for the next frame only.</summary>
     public static void ClickMouse(float2 position) { UiState.IO.MousePos = position; UiState.ClickQueued = true; }
-    public static void SetMouseHeld(bool held) => UiState.MouseHeld = held;
 
     /// <summary>Sets the main viewport (origin and size) and the display size.</summary>
     public static unsafe void SetDisplay(float2 origin, float2 size)
@@ -57,32 +52,22 @@ public static class ImGuiHost
         UiState.IO.DisplaySize = size;
     }
 
-    public static bool TryGetWindowSize(string name, out float2 size)
-    {
-        size = default;
-        if (!UiState.Windows.TryGetValue(name, out var window)) return false;
-        size = window.Size;
-        return true;
-    }
-
     /// <summary>Starts a frame: clears transcript and draw commands, and advances the mouse (a
     /// queued click becomes this frame's click).</summary>
-    public static void NewFrame(float deltaTime = 1f / 60f)
+    public static void NewFrame()
     {
-        UiState.FrameCount++;
-        UiState.IO.DeltaTime = deltaTime;
         UiState.Transcript.Clear();
         UiState.Commands.Clear();
         UiState.Problems.Clear();
         UiState.WindowStack.Clear();
         UiState.Combos.Clear();
         UiState.FontSizes.Clear();
-        UiState.StyleColorDepth = UiState.IdDepth = UiState.TableDepth = UiState.Indent = 0;
+        UiState.StyleColorDepth = UiState.TableDepth = UiState.Indent = 0;
         UiState.Foreground.ClipDepth = UiState.Background.ClipDepth = 0;
         foreach (var window in UiState.Windows.Values) window.DrawList.ClipDepth = 0;
         UiState.Default.ResetCursor();
         UiState.NextItemWidth = null;
-        UiState.NextWindowPos = UiState.NextWindowSize = null;
+        UiState.NextWindowPos = null;
         UiState.MouseClicked = UiState.ClickQueued;
         UiState.ClickQueued = false;
     }
@@ -94,7 +79,6 @@ public static class ImGuiHost
         if (UiState.Combos.Count != 0) UiState.Problem($"{UiState.Combos.Count} combo(s) not ended");
         if (UiState.FontSizes.Count != 0) UiState.Problem($"{UiState.FontSizes.Count} font(s) not popped");
         if (UiState.StyleColorDepth != 0) UiState.Problem($"{UiState.StyleColorDepth} style colour(s) not popped");
-        if (UiState.IdDepth != 0) UiState.Problem($"{UiState.IdDepth} id(s) not popped");
         if (UiState.TableDepth != 0) UiState.Problem($"{UiState.TableDepth} table(s) not ended");
         foreach (var list in UiState.Windows.Values.Select(w => w.DrawList).Append(UiState.Foreground).Append(UiState.Background))
             if (list.ClipDepth != 0) UiState.Problem($"{list.ClipDepth} clip rect(s) not popped on {list.Name}");
@@ -106,11 +90,10 @@ public static class ImGuiHost
         UiState.Actions.Clear();
         UiState.Windows.Clear();
         UiState.OpenCombos.Clear();
-        UiState.ClickQueued = UiState.MouseClicked = UiState.MouseHeld = false;
+        UiState.ClickQueued = UiState.MouseClicked = false;
         UiState.IO.MousePos = default;
         SetDisplay(new(0, 0), new(1920, 1080));
         NewFrame();
-        UiState.FrameCount = 0;
     }
 
     private static UiAction Queue(UiAction action) { UiState.Actions.Add(action); return action; }
@@ -146,10 +129,10 @@ internal static unsafe class UiState
     public static readonly Stack<(string Label, UiAction? Choose)> Combos = new();
     public static readonly HashSet<string> OpenCombos = [];
     public static readonly List<string> TableColumns = [];
-    public static int FrameCount, Indent, StyleColorDepth, IdDepth, TableDepth;
+    public static int Indent, StyleColorDepth, TableDepth;
     public static float? NextItemWidth;
-    public static float2? NextWindowPos, NextWindowSize;
-    public static bool ClickQueued, MouseClicked, MouseHeld;
+    public static float2? NextWindowPos;
+    public static bool ClickQueued, MouseClicked;
 
     public static WindowState Current => WindowStack.Count > 0 ? WindowStack.Peek() : Default;
     public static float FontSize => FontSizes.Count > 0 ? FontSizes.Peek() : DefaultFontSize;
@@ -174,8 +157,7 @@ internal static unsafe class UiState
     {
         var window = Window(name);
         if (NextWindowPos is { } pos) window.Pos = pos;
-        if (NextWindowSize is { } size) window.Size = size;
-        NextWindowPos = NextWindowSize = null;
+        NextWindowPos = null;
         window.ResetCursor();
         window.CursorY += ImGui.GetFrameHeight();
         Emit("[Window] " + Display(name));

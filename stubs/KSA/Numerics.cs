@@ -10,13 +10,7 @@ public struct float2(float x, float y) : IEquatable<float2>
 
     public static float2 operator +(float2 a, float2 b) => new(a.X + b.X, a.Y + b.Y);
     public static float2 operator -(float2 a, float2 b) => new(a.X - b.X, a.Y - b.Y);
-    public static float2 operator -(float2 a) => new(-a.X, -a.Y);
     public static float2 operator *(float2 a, float s) => new(a.X * s, a.Y * s);
-    public static float2 operator *(float s, float2 a) => new(a.X * s, a.Y * s);
-    public static float2 operator *(float2 a, float2 b) => new(a.X * b.X, a.Y * b.Y);
-    public static float2 operator /(float2 a, float s) => new(a.X / s, a.Y / s);
-    public static bool operator ==(float2 a, float2 b) => a.Equals(b);
-    public static bool operator !=(float2 a, float2 b) => !a.Equals(b);
     public bool Equals(float2 other) => X.Equals(other.X) && Y.Equals(other.Y);
     public override bool Equals(object? obj) => obj is float2 other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -29,10 +23,6 @@ public struct float3 : IEquatable<float3>
     public float3(float x, float y, float z) { X = x; Y = y; Z = z; }
     public float3(float all) { X = Y = Z = all; }
 
-    public static float3 operator +(float3 a, float3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-    public static float3 operator -(float3 a, float3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static float3 operator *(float3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static float3 operator /(float3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
     public bool Equals(float3 other) => X.Equals(other.X) && Y.Equals(other.Y) && Z.Equals(other.Z);
     public override bool Equals(object? obj) => obj is float3 other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(X, Y, Z);
@@ -51,8 +41,6 @@ public struct int2(int x, int y) : IEquatable<int2>
     public bool Equals(int2 other) => X == other.X && Y == other.Y;
     public override bool Equals(object? obj) => obj is int2 other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(X, Y);
-    public static bool operator ==(int2 a, int2 b) => a.Equals(b);
-    public static bool operator !=(int2 a, int2 b) => !a.Equals(b);
     public override string ToString() => $"({X}, {Y})";
 }
 
@@ -73,17 +61,13 @@ public struct double3(double x, double y, double z) : IEquatable<double3>
     public static double3 operator -(double3 a, double3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static double3 operator -(double3 a) => new(-a.X, -a.Y, -a.Z);
     public static double3 operator *(double3 a, double s) => new(a.X * s, a.Y * s, a.Z * s);
-    public static double3 operator *(double s, double3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static double3 operator /(double3 a, double s) => new(a.X / s, a.Y / s, a.Z / s);
-    public static bool operator ==(double3 a, double3 b) => a.Equals(b);
-    public static bool operator !=(double3 a, double3 b) => !a.Equals(b);
 
     public static double Dot(double3 a, double3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
     public static double3 Cross(double3 a, double3 b) =>
         new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
     public static double3 Normalize(double3 a) => a / a.Length();
     public readonly double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
-    public readonly double LengthSquared() => X * X + Y * Y + Z * Z;
 
     public bool Equals(double3 other) => X.Equals(other.X) && Y.Equals(other.Y) && Z.Equals(other.Z);
     public override bool Equals(object? obj) => obj is double3 other && Equals(other);
@@ -113,9 +97,6 @@ public struct double3x3(double3 row0, double3 row1, double3 row2)
 
     public static double3 operator *(double3x3 m, double3 v) =>
         new(double3.Dot(m.Row0, v), double3.Dot(m.Row1, v), double3.Dot(m.Row2, v));
-
-    public readonly double3x3 Transpose() => new(
-        new(Row0.X, Row1.X, Row2.X), new(Row0.Y, Row1.Y, Row2.Y), new(Row0.Z, Row1.Z, Row2.Z));
 }
 
 public static class VectorMath

@@ -9,8 +9,6 @@ namespace KSA;
 public readonly struct Joules(double value)
 {
     public double Value { get; } = value;
-    public static Joules operator +(Joules a, Joules b) => new(a.Value + b.Value);
-    public static Joules operator -(Joules a, Joules b) => new(a.Value - b.Value);
     public override string ToString() => $"{Value} J";
 }
 
@@ -19,7 +17,6 @@ public struct Watts(double value)
 {
     public double Value = value;
     public static Watts operator +(Watts a, double watts) => new(a.Value + watts);
-    public static Watts operator +(Watts a, Watts b) => new(a.Value + b.Value);
     /// <summary>The energy this power delivers over <paramref name="seconds"/>.</summary>
     public readonly Joules Integrate(double seconds) => new(Value * seconds);
     public override string ToString() => $"{Value} W";
@@ -212,12 +209,6 @@ public sealed class PowerConsumer(Watts consumed) : ModuleBase
     /// <summary>Saved as active while requested or running (a patched update can run it unrequested).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override SaveDataBase GetSaveData() => new SaveData { Active = LightIsActive || _switchedOn };
-
-    /// <summary>Restores the request from saved data.</summary>
-    public void ApplySaveData(SaveDataBase data)
-    {
-        if (data is SaveData saved) LightIsActive = saved.Active;
-    }
 
     public sealed class SaveData : SaveDataBase
     {

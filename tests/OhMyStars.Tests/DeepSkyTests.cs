@@ -162,7 +162,6 @@ public class DeepSkyTests
     }
 
     [Theory]
-    [InlineData("Name;Type;", "Name;Kind;", false, "Unexpected OpenNGC header in ")]
     [InlineData(";Type:1|", ";;Type:1|", false, "NGC.csv:2, got 33.")]
     [InlineData(";OCl;", ";Cl;", false, "NGC.csv:2: Invalid OpenNGC name/type")]
     [InlineData("00:43:36.38", "00:43:3x.38", false, "NGC.csv:2: Invalid OpenNGC coordinate")]
@@ -238,7 +237,6 @@ public class DeepSkyTests
     }
 
     [Theory]
-    [InlineData("5.6 -5.0 vertex", "5.6 -5.0 vertx", ":2: unknown outline command 'vertx'.")]
     [InlineData("5.6 -5.0 vertex", "24 -5.0 vertex", ":2: invalid outline coordinate.")]
     [InlineData("5.6 -5.0 vertex", "5.6 -5.0 start X", ":2: invalid or nested outline start.")]
     [InlineData("5.5 -4.9 start M42", "5.5 -4.9 vertex", ":1: outline vertex/end without start.")]

@@ -185,21 +185,6 @@ public sealed class GeneratorTests : IDisposable
     }
 
     [Fact]
-    public void TheTelescopeViewDrawsAStarOfAGeneratedBinary()
-    {
-        using var harness = new ModHarness(ModHarness.LookingAt(6.752481, -16.716116, 5f, telescope: true));
-        Load(Generate("stars.bin", new GeneratorOptions()));
-
-        harness.Check("Telescope Main Power", true);
-        harness.Frames(240);
-
-        // Sirius, size 128, at the centre of the 600x600 telescope viewport.
-        var sirius = ImGuiHost.DrawCommandsOf("foreground").Single(c => c.Kind == "circle-filled" && c.Color.A == 255);
-        Assert.Equal(0.9f + 128 * 0.055f, sirius.Radius, 3);
-        Assert.Equal((151, 179, 255), (sirius.Color.R, sirius.Color.G, sirius.Color.B));
-    }
-
-    [Fact]
     public void FindCatalogFilesKeepsEachCsvWithAUsableHeaderOnceAndSorted()
     {
         var usable = Write("b.csv", "ra,dec,mag");

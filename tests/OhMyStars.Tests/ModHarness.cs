@@ -55,9 +55,10 @@ internal sealed class ModHarness : IDisposable
     public void Check(string label, bool on)
     {
         Frames();
-        var checkbox = ImGuiHost.Transcript.Any(line => line.Trim() == (on ? "[ ] " : "[x] ") + label);
-        var button = ImGuiHost.Transcript.Any(line => line.Trim() == $"[Button] {label}: {(on ? "Off" : "On")}");
-        if (checkbox || button) Do(ImGuiHost.Click(label));
+        bool Shows(bool state) => ImGuiHost.Transcript.Any(line => line.Trim() == (state ? "[x] " : "[ ] ") + label
+            || line.Trim() == $"[Button] {label}: {(state ? "On" : "Off")}");
+        if (Shows(!on)) Do(ImGuiHost.Click(label));
+        else Assert.True(Shows(on), $"No checkbox or On/Off button {label}.\n{Transcript}");
     }
 
     /// <summary>Runs frames until no line says "Loading" for three frames (at most about 20 s).</summary>

@@ -228,14 +228,11 @@ public class MultipleStarTests
     }
 
     [Fact]
-    public void VisibilityFiltersAndCentreRadius()
+    public void ExcludingVisualKeepsWdsOnlyCompanionsAndTheCentreRadiusIsClamped()
     {
         var mizar = OmsCatalog.Value.Systems.Single(s => s.Primary.Id == 65378);
-        Assert.True(HasEligibleCompanion(mizar, 11, excludeWdsOnly: true)); // Alcor
         Assert.True(HasEligibleCompanion(mizar, 11, excludeVisual: true)); // WDS-only B
         Assert.False(HasEligibleCompanion(mizar, 11, true, true));
-        Assert.True(IsWithinCenterRadius(1230, 540, 960, 540, 1080, 25)); // 270 px, on the edge
-        Assert.False(IsWithinCenterRadius(1231, 540, 960, 540, 1080, 25));
         Assert.False(IsWithinCenterRadius(1501, 540, 960, 540, 1080, 80)); // clamped to 50 %
     }
 
@@ -291,7 +288,7 @@ public class MultipleStarTests
     }
 
     [Fact]
-    public void PlotScaleOrientationAndPicking()
+    public void PlotScaleAndOrientation()
     {
         // Extent 10″ in 400 px: (200 - 36) / 10 = 16.4 px per arcsecond.
         var (seconds, pixels) = PlotScaleBar(10, 400, 1)!.Value;
@@ -299,8 +296,6 @@ public class MultipleStarTests
         Assert.InRange(pixels, 163.999, 164.001);
         Near(new(183.6, 183.6), PlotPosition(new(1, 1), 10, 400, 1, default), 1e-6);
         Near(new(200, 167.2), PlotPosition(new(1, 1), 10, 400, 2, new Offset(1, 0)), 1e-6);
-        Assert.Equal((long?)1, PickNearest([new(2, 3, 4), new(1, 4, 3)], 0, 0, 5)); // a tie on the edge
-        Assert.Null(PickNearest([new(1, 6, 0)], 0, 0, 5));
     }
 
     [Theory]

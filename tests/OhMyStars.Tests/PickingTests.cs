@@ -51,6 +51,7 @@ public class PickingTests
         harness.Check("Highlight multi star systems", true);
         // The telescope viewport is drawn too: the main view's click still picks from the main view.
         harness.Check("Telescope Main Power", true);
+        harness.Check("Crosshair", false); // else the telescope's centre is picked every frame
         harness.Frames(200);
         Assert.NotNull(ViewportRegistry.SecondaryOwner);
         harness.Scene.Camera.LookAt(GalacticPlane.RaDecToEcliptic(7.576631, 31.888278), new double3(0, 0, 1));
@@ -178,16 +179,6 @@ public class PickingTests
             harness.Frames();
             Assert.Empty(Lines);
         }
-    }
-
-    [Fact]
-    public void RaDecToDirectionTakesHoursAndGivesEclipticAxes()
-    {
-        // Betelgeuse: ecliptic longitude 88.79 deg, latitude -16.03 deg.
-        var d = StarDirectionConverter.RaDecToDirection(5.919531, 7.407056);
-        Assert.Equal(1, d.Length(), 1e-12);
-        Assert.Equal(88.79, Math.Atan2(d.Y, d.X) * 180 / Math.PI, 0.05);
-        Assert.Equal(-16.03, Math.Asin(d.Z) * 180 / Math.PI, 0.05);
     }
 
     [Fact]

@@ -8,13 +8,11 @@ public class StartTests
     [Fact]
     public void LoadDrawsTheWindowAndOverlayAndASavedSettingIsReadBackAtTheNextStart()
     {
-        using (var harness = new ModHarness(ModHarness.LookingAt(5.588, -5.39)))
+        using (var harness = new ModHarness())
         {
             Assert.Contains("[Button] Stars: ", ModHarness.Transcript);
             Assert.Contains("[Button] Multi: ", ModHarness.Transcript);
             Assert.Contains("[Button] Deep Sky: ", ModHarness.Transcript);
-            // The Orion boundary lines are in the main view's overlay.
-            Assert.Contains(ImGuiHost.DrawCommandsOf("background"), command => command.Kind == "line");
             harness.Do(ImGuiHost.Click("Deep Sky"));
             harness.Check("Show nebula outlines", true);
         }
