@@ -76,10 +76,9 @@ internal static unsafe class StellariumRenderer
         if (double3.Dot(ego, camera.GetForwardEcl()) <= 0) return false;
         if (Program.ControlledVehicle?.Parent is not { } body) return true;
         var center = camera.EclToEgo(body.GetPositionEcl());
-        var lengthSquared = double3.Dot(ego, ego);
-        if (lengthSquared <= 0) return true;
-        // The closest point of the segment to the body's centre, clamped to the segment.
-        var t = Math.Clamp(double3.Dot(center, ego) / lengthSquared, 0, 1);
+        // The closest point of the segment to the body's centre, clamped to the segment. The point
+        // is in front of the camera here, so it is not the origin.
+        var t = Math.Clamp(double3.Dot(center, ego) / double3.Dot(ego, ego), 0, 1);
         var closest = ego * t - center;
         return double3.Dot(closest, closest) >= body.MeanRadius * body.MeanRadius;
     }
