@@ -275,7 +275,9 @@ internal sealed class DeepSkyCatalog
             }
             MessierLabel = MessierNumber is { } messierNumber ? $"M{messierNumber} - {Label}" : Label;
             MessierSelectableLabel = $"{MessierLabel}##DeepSky{Id}";
-            SearchText = Normalize(string.Join(" ", Identifiers) + " " + this["Common names"]);
+            // Each identifier is normalized alone, so the spaces between them stay and a term
+            // cannot match across two identifiers.
+            SearchText = string.Join(" ", Identifiers.Append(this["Common names"]).Select(Normalize));
         }
 
         public bool InCatalog(CatalogKind kind)

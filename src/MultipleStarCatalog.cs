@@ -404,16 +404,21 @@ internal sealed class MultipleStarCatalog
     public static bool HasNoPositionData(Star star, System system)
     {
         // The primary and stars with their own RA/Dec are never flagged. Measures count here on
-        // rho alone, with the same group matching as Layout.
+        // rho alone, with the same group matching as Layout: a group name counts only for the one
+        // member it resolves to.
         return star.Id != system.Primary.Id && star.IsWdsPosition
             && (star.Number("ra") is null || star.Number("dec") is null)
             && !system.Measures.Any(measure => measure.Rho is > 0
                 && (Endpoint(star, measure.Reference) || Endpoint(star, measure.Companion)));
-        static bool Endpoint(Star star, string endpoint) => endpoint == star.Label ||
-            (endpoint.All(char.IsUpper)
-                ? endpoint.Contains(star.Label[0])
-                : star.Label.StartsWith(endpoint, StringComparison.Ordinal)
-                    && star.Label.Length > endpoint.Length && !char.IsDigit(endpoint[endpoint.Length - 1]));
+        bool Endpoint(Star star, string endpoint) => endpoint == star.Label ||
+            system.Members.All(member => member.Label != endpoint) && system.Members.Select(member => member.Label)
+                .Where(leaf => endpoint.All(char.IsUpper)
+                    ? endpoint.Contains(leaf[0])
+                    : leaf.StartsWith(endpoint, StringComparison.Ordinal)
+                        && leaf.Length > endpoint.Length && !char.IsDigit(endpoint[endpoint.Length - 1]))
+                .OrderBy(label => label == system.Primary.Label ? 0 : 1)
+                .ThenBy(label => label, StringComparer.Ordinal)
+                .FirstOrDefault() == star.Label;
     }
 
     public static bool IsWithinMagnitudeCutoff(double? magnitude, double cutoff) =>

@@ -368,10 +368,11 @@ internal static class MultipleStarView
         var allowed = system.Members
             .Where(star => MultipleStarCatalog.IsEntryVisible(star, ExcludeWdsOnly, ExcludeVisual)).ToArray();
         var noPositional = allowed.Where(star => MultipleStarCatalog.HasNoPositionData(star, system)).ToArray();
-        // False sorts before true, so positioned components come first and bright ones before dim
-        // ones. The sort is stable, so catalog order is kept within each group.
-        var displayed = allowed.OrderBy(star => MultipleStarCatalog.HasNoPositionData(star, system))
-            .ThenBy(star => MultipleStarCatalog.IsDimComponent(star, system.Primary, ComponentMagnitudeCutoff))
+        // False sorts before true, so bright components come first, all above the "fainter than"
+        // note, and positioned ones before the others. The sort is stable, so catalog order is kept
+        // within each group.
+        var displayed = allowed.OrderBy(star => MultipleStarCatalog.IsDimComponent(star, system.Primary, ComponentMagnitudeCutoff))
+            .ThenBy(star => MultipleStarCatalog.HasNoPositionData(star, system))
             .ToArray();
         var rows = new List<string[]>();
         foreach (var star in displayed)

@@ -1188,12 +1188,13 @@ namespace OhMyStars
             int bvColumn = colMap.TryGetValue("ci", out var ci0) ? ci0 : (colMap.TryGetValue("bv", out var bv0) ? bv0 : -1);
             int distColumn = colMap.TryGetValue("dist", out var dist0) ? dist0 : (colMap.TryGetValue("distance", out var dist1) ? dist1 : -1);
             int plxColumn = colMap.TryGetValue("parallax", out var plx0) ? plx0 : (colMap.TryGetValue("plx", out var plx1) ? plx1 : -1);
-            // Values from the "ra" column are read as hours unless a "deg_ra" or "radeg" header
-            // exists. Hours are turned into degrees by ×15, e.g. 6 h → 90°.
+            // RA is read in degrees from a "deg_ra" or "radeg" column when one exists, else in
+            // hours from the "ra" column. Hours are turned into degrees by ×15, e.g. 6 h → 90°.
             bool raIsHours = true;
 
-            if (colMap.ContainsKey("deg_ra") || colMap.ContainsKey("radeg"))
+            if (colMap.TryGetValue("deg_ra", out var raDegColumn) || colMap.TryGetValue("radeg", out raDegColumn))
             {
+                raColumn = raDegColumn;
                 raIsHours = false;
             }
 

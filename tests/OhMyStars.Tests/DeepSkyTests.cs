@@ -147,6 +147,7 @@ public class DeepSkyTests
     [Theory]
     [InlineData("ngc 0224", null, "All", "NGC0224")]      // prefix joined with its number, zeros dropped
     [InlineData("Ngc 224 m 32", null, "All", "")]         // every term must match the same entry
+    [InlineData("ngc 2112", null, "All", "")]             // a term does not run across two identifiers
     [InlineData("", "G", "Messier", "NGC0224 NGC0221 NGC0205")] // type filter; Messier number order
     [InlineData("", null, "Other", "B033 ESO056-115 M040 Mel022")]
     public void SearchMatchesTermsTypeAndCatalog(string query, string? type, string catalog, string expected) =>

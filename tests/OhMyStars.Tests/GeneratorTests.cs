@@ -297,5 +297,10 @@ public sealed class GeneratorTests : IDisposable
         Assert.Equal(("-1.440", "101.287215", "-16.716116", "379.2044", "0.009"), (rows[0][5], rows[0][8], rows[0][9], rows[0][11], rows[0][40]));
         Assert.Equal("6.000", rows[1][5]);
         Assert.Contains("column = 11", File.ReadAllText(Out("c.toml")));
+
+        // A degrees column is read as degrees, also beside an hours column.
+        var degrees = Write("d.csv", "ra,radeg,dec,mag,ci", "6.752481,101.287215,-16.716116,-1.44,0.009");
+        Assert.Equal(1, StarBinaryGenerator.ExportCatalogAndManifest(degrees, Out("d.dat"), Out("d.toml")));
+        Assert.Equal("101.287215", File.ReadAllText(Out("d.dat")).Split('|')[8]);
     }
 }
