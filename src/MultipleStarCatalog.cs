@@ -347,24 +347,27 @@ internal sealed class MultipleStarCatalog
         approximateLabels?.UnionWith(directed);
         return layout;
 
-        // Exact labels win. Otherwise a group name resolves to one member. An all-uppercase name
-        // like "AB" matches any label starting with A or B. Anything else must be a strict prefix
-        // not ending in a digit, so "Aa" matches "Aa1". The primary is preferred, then ordinal
-        // order.
+        // Exact labels win. Otherwise a group name resolves to one member.
         string? Endpoint(string endpoint) =>
             labels.Contains(endpoint)
                 ? endpoint
                 : !approximateGroups
                     ? null
-                : labels.Where(leaf =>
-                        endpoint.All(char.IsUpper)
-                            ? endpoint.Contains(leaf[0])
-                            : leaf.StartsWith(endpoint, StringComparison.Ordinal)
-                                && leaf.Length > endpoint.Length && !char.IsDigit(endpoint[endpoint.Length - 1]))
-                    .OrderBy(label => label == system.Primary.Label ? 0 : 1)
-                    .ThenBy(label => label, StringComparer.Ordinal)
-                    .FirstOrDefault();
+                : GroupMember(system, labels, endpoint);
     }
+
+    // An all-uppercase group name like "AB" matches any label starting with A or B. Anything else
+    // must be a strict prefix not ending in a digit, so "Aa" matches "Aa1". The primary is
+    // preferred, then ordinal order.
+    private static string? GroupMember(System system, IEnumerable<string> labels, string endpoint) =>
+        labels.Where(leaf =>
+                endpoint.All(char.IsUpper)
+                    ? endpoint.Contains(leaf[0])
+                    : leaf.StartsWith(endpoint, StringComparison.Ordinal)
+                        && leaf.Length > endpoint.Length && !char.IsDigit(endpoint[endpoint.Length - 1]))
+            .OrderBy(label => label == system.Primary.Label ? 0 : 1)
+            .ThenBy(label => label, StringComparer.Ordinal)
+            .FirstOrDefault();
 
     private static Offset? CoordinateOffset(Star primary, Star star)
     {
@@ -411,14 +414,8 @@ internal sealed class MultipleStarCatalog
             && !system.Measures.Any(measure => measure.Rho is > 0
                 && (Endpoint(star, measure.Reference) || Endpoint(star, measure.Companion)));
         bool Endpoint(Star star, string endpoint) => endpoint == star.Label ||
-            system.Members.All(member => member.Label != endpoint) && system.Members.Select(member => member.Label)
-                .Where(leaf => endpoint.All(char.IsUpper)
-                    ? endpoint.Contains(leaf[0])
-                    : leaf.StartsWith(endpoint, StringComparison.Ordinal)
-                        && leaf.Length > endpoint.Length && !char.IsDigit(endpoint[endpoint.Length - 1]))
-                .OrderBy(label => label == system.Primary.Label ? 0 : 1)
-                .ThenBy(label => label, StringComparer.Ordinal)
-                .FirstOrDefault() == star.Label;
+            system.Members.All(member => member.Label != endpoint)
+            && GroupMember(system, system.Members.Select(member => member.Label), endpoint) == star.Label;
     }
 
     public static bool IsWithinMagnitudeCutoff(double? magnitude, double cutoff) =>
