@@ -228,7 +228,7 @@ static class DeepSkyOutlineRenderer
         public void UpdateColor(DeepSkySettings.TypeStyle style)
         {
             if (_color.X == style.Red && _color.Y == style.Green && _color.Z == style.Blue) return;
-            _color = new((float)style.Red, (float)style.Green, (float)style.Blue);
+            _color = new(style.Red, style.Green, style.Blue);
             Color = StellariumRenderer.ToLineColor(_color, 0.8f);
         }
     }

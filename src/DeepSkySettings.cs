@@ -54,7 +54,7 @@ internal sealed class DeepSkySettings
         var style = Styles[entry.Type];
         // The lookup throws if entry.Type has no style. The magnitude is compared with the cutoff
         // rounded to two decimals.
-        if (!entry.CanDraw || !style.Enabled || !(entry.Magnitude.HasValue ? entry.Magnitude.Value <= Math.Round((double)style.MagnitudeCutoff, 2) : IncludeUnknownMagnitude))
+        if (!entry.CanDraw || !style.Enabled || !(entry.Magnitude.HasValue ? entry.Magnitude.Value <= Math.Round(style.MagnitudeCutoff, 2) : IncludeUnknownMagnitude))
             return false;
 
         // The entry is visible only if at least one enabled catalog holds it. With every catalog

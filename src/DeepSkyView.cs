@@ -44,7 +44,7 @@ internal static class DeepSkyView {
 		public void UpdateMagnitude(float cutoff) {
 			// Rounding to two decimals keeps the string from being rebuilt for tiny slider
 			// changes. For example, 5.996 and 6.004 both show "6.00".
-			double value = double.Round((double)cutoff, 2);
+			double value = double.Round(cutoff, 2);
 			if (_displayedCutoff == value) return;
 			_displayedCutoff = value;
 			MagnitudeText = value.ToString("F2", CultureInfo.InvariantCulture);
@@ -107,9 +107,9 @@ internal static class DeepSkyView {
 		OhMyStarsWindow.DrawTelescopeHeader(entry.Label);
 		OhMyStarsWindow.DrawConstellationHeader(entry["Const"]);
 		var details = entry.DisplayDetails;
-		ImGui.Text((ImString)details.Type);
-		ImGui.TextWrapped((ImString)details.Identifiers);
-		ImGui.TextWrapped((ImString)details.ApparentMagnitude);
+		ImGui.Text(details.Type);
+		ImGui.TextWrapped(details.Identifiers);
+		ImGui.TextWrapped(details.ApparentMagnitude);
 	}
 	public static bool TryGetSelectedDirection(out double3 direction) {
 		direction = default;
@@ -170,8 +170,7 @@ internal static class DeepSkyView {
 			ImGui.EndCombo();
 		}
 		ImGui.SetNextItemWidth(-1);
-		bool searchCatalogChanged = ImGui.BeginCombo("##DeepSkyCatalog", _catalogPreview);
-		if (searchCatalogChanged) {
+		if (ImGui.BeginCombo("##DeepSkyCatalog", _catalogPreview)) {
 			foreach (var (kind, label, _) in CatalogControls)
 				if (ImGui.Selectable(label, _searchCatalog == kind)) {
 					_searchCatalog = kind;
@@ -247,7 +246,7 @@ internal static class DeepSkyView {
 				_labelFont = ImGui.GetFont();
 				_labelFontSize = ImGui.GetFontSize();
 				_typeLabelWidth = 0;
-				foreach (var control in RingControls) _typeLabelWidth = float.Max(_typeLabelWidth, ImGui.CalcTextSize((ImString)control.Name).X);
+				foreach (var control in RingControls) _typeLabelWidth = float.Max(_typeLabelWidth, ImGui.CalcTextSize(control.Name).X);
 			}
 			// The width is the longest type name plus the checkbox square and the item spacing.
 			ImGui.TableSetupColumn("Show object type", ImGuiTableColumnFlags.WidthFixed, _typeLabelWidth + ImGui.GetFrameHeight() + ImGui.GetStyle().ItemSpacing.X);
@@ -353,8 +352,7 @@ internal static class DeepSkyView {
 		// Pick targets are collected only while the tab is visible and a picker is active.
 		bool pick = TabVisible && (OhMyStarsWindow.IsWindowPickerActive || TelescopeView.CrosshairPicking);
 		DeepSkyOutlineRenderer.Draw(draw, camera, center, radius, _catalog, Settings, pick, _selected?.Id);
-		foreach (var marker in _markers) {
-			var entry = marker.Entry; var direction = marker.Direction; var control = marker.Control;
+		foreach (var (entry, direction, control) in _markers) {
 			// The unit direction is projected onto the sky sphere of the given radius around
 			// center.
 			var point = center + direction * radius;

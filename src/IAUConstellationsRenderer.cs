@@ -33,15 +33,14 @@ internal static class IAUConstellationsRenderer
     public static void Draw(ImDrawListPtr draw_list, Camera camera, double3 center,
         double radius)
     {
-        var centerD = new double3(center.X, center.Y, center.Z);
         var color = StellariumRenderer.ToLineColor(StellariumRenderer.iauLineColor, StellariumRenderer.iauLineOpacity);
 
         foreach (var seg in segments)
         {
             // Stored directions are unit vectors. They are placed on a sphere of the given radius
             // around center.
-            var A = centerD + StellariumRenderer.ApplyAlignment(seg.A) * radius;
-            var B = centerD + StellariumRenderer.ApplyAlignment(seg.B) * radius;
+            var A = center + StellariumRenderer.ApplyAlignment(seg.A) * radius;
+            var B = center + StellariumRenderer.ApplyAlignment(seg.B) * radius;
 
             var mid = (A + B) * 0.5;
             

@@ -5,8 +5,6 @@ namespace OhMyStars;
 
 internal sealed class MultipleStarCatalog
 {
-    private readonly HashSet<long> _definitivePrimaries;
-
     public IReadOnlyList<System> Systems { get; }
     public IReadOnlyDictionary<long, Star> Stars { get; }
     public IReadOnlySet<long> DefinitivelyCorrectPrimaries { get; }
@@ -19,7 +17,6 @@ internal sealed class MultipleStarCatalog
         Systems = systems;
         Stars = stars;
         DefinitivelyCorrectPrimaries = definitivelyCorrectPrimaries;
-        _definitivePrimaries = definitivelyCorrectPrimaries;
     }
 
     public static MultipleStarCatalog Load(

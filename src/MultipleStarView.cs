@@ -210,7 +210,7 @@ internal static class MultipleStarView
         ImGui.Separator();
         if (_error is not null)
         {
-            ImGui.TextWrapped((ImString)($"Could not load curated catalog: {_error}"));
+            ImGui.TextWrapped($"Could not load curated catalog: {_error}");
             if (ImGui.Button("Retry catalog load"))
             {
                 _loading = null;
@@ -512,7 +512,7 @@ internal static class MultipleStarView
         ImGui.Separator();
         if (_orbitError is not null)
         {
-            ImGui.TextWrapped((ImString)($"Could not load ORB6 orbits: {_orbitError}"));
+            ImGui.TextWrapped($"Could not load ORB6 orbits: {_orbitError}");
             if (ImGui.Button("Retry orbit catalog load"))
             {
                 _loadingOrbits = null;
@@ -529,7 +529,7 @@ internal static class MultipleStarView
         var size = Math.Min(width, 420f);
         var origin = ImGui.GetCursorScreenPos();
         var controlSize = new float2(size, size);
-        ImGui.InvisibleButton((ImString)"##MultiPlot", controlSize);
+        ImGui.InvisibleButton("##MultiPlot", controlSize);
         var draw = ImGui.GetWindowDrawList();
         draw.AddRectFilled(origin, origin + controlSize, new ImColor8(12, 16, 24, 255));
         var visible = system.Members.Where(star => MultipleStarCatalog.IsPlotVisible(star,

@@ -49,8 +49,7 @@ internal static class SkyLabelRenderer
                 if (label.Priority != priority || !Layout.TryPlace(box, out var placed))
                     continue;
 
-                var text = label.Text;
-                drawList.AddText(_origin + new float2(placed.X, placed.Y), label.Color, text);
+                drawList.AddText(_origin + new float2(placed.X, placed.Y), label.Color, label.Text);
             }
         }
     }

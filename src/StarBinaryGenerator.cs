@@ -247,7 +247,7 @@ namespace OhMyStars
             // The 0..30 scale maps to 0..255 and is capped at 128, which is reached from scale ≈
             // 15.1. Scale 8 gives 68 and scale 2 gives 17.
             scale = Math.Max(scale, o.DimStart);
-            size = (byte)Math.Min((scale / 30f) * 255f, (float)MaxGameScale);
+            size = (byte)Math.Min((scale / 30f) * 255f, MaxGameScale);
 
             Brutal.Numerics.byte4 color = bv.HasValue
                 ? Astronomical.BvToRgb(bv.Value)
@@ -976,7 +976,7 @@ namespace OhMyStars
                     X = star.Direction.X,
                     Y = star.Direction.Y,
                     Z = star.Direction.Z,
-                    Size = Math.Min(star.Scale, (byte)MaxGameScale),
+                    Size = Math.Min(star.Scale, MaxGameScale),
                     R = star.R,
                     G = star.G,
                     B = star.B,
@@ -1228,7 +1228,6 @@ namespace OhMyStars
                     continue;
 
                 double raDeg = raIsHours ? raRaw * 15.0 : raRaw;
-                double decDegOut = decDeg;
 
                 double distancePc = 0.0;
                 // With distanceIsParallax, the column holds parallax in mas: a parallax column is
@@ -1263,7 +1262,7 @@ namespace OhMyStars
 
                 outCols[5] = vMag.ToString("F3", CultureInfo.InvariantCulture);
                 outCols[8] = raDeg.ToString("F6", CultureInfo.InvariantCulture);
-                outCols[9] = decDegOut.ToString("F6", CultureInfo.InvariantCulture);
+                outCols[9] = decDeg.ToString("F6", CultureInfo.InvariantCulture);
                 outCols[11] = distancePc.ToString("F4", CultureInfo.InvariantCulture);
                 outCols[40] = bvColor.ToString("F3", CultureInfo.InvariantCulture);
 

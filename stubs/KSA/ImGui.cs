@@ -224,13 +224,10 @@ public static unsafe class ImGui
         float scale = GetFontSize() / UiState.DefaultFontSize;
         return new(lines.Max(l => l.Length) * UiState.GlyphWidth * scale, lines.Length * UiState.DefaultFontSize * scale);
     }
-    public static float2 CalcTextSize(ImString text) => CalcTextSize((string)text);
 
     // ---- text ----
     public static void Text(string text) => UiState.TextItem(text);
-    public static void Text(ImString text) => UiState.TextItem((string)text);
     public static void TextWrapped(string text) => UiState.TextItem(text);
-    public static void TextWrapped(ImString text) => UiState.TextItem((string)text);
     public static void TextColored(float4 color, string text) => UiState.TextItem(text);
     public static void SetTooltip(string text) => UiState.Emit("[Tooltip] " + text);
 
@@ -255,9 +252,8 @@ public static unsafe class ImGui
         UiState.ItemAdd(GetFrameHeight(), GetFrameHeight());
         return UiState.Take(id, null, UiActionKind.Click, UiActionKind.Toggle) is not null;
     }
-    public static bool InvisibleButton(ImString id, float2 size)
+    public static bool InvisibleButton(string label, float2 size)
     {
-        var label = (string)id;
         UiState.Emit(string.Create(CultureInfo.InvariantCulture, $"[Invisible] {UiState.Display(label)} {size.X:0.##}x{size.Y:0.##}"));
         UiState.ItemAdd(size.X, size.Y);
         return UiState.Take(label, null, UiActionKind.Click) is not null;
