@@ -245,7 +245,7 @@ internal sealed class DeepSkyCatalog
                 // With parallax in milliarcseconds, 1000 / parallax gives parsecs, times 3.26156
                 // gives light years; 2 mas gives 500 pc, about 1630.8 ly. A tiny positive parallax
                 // can overflow to infinity, so it is rejected.
-                var value = 1000d / parallax * 3.26156377695;
+                var value = 1000d / parallax * GameStarSpace.LightYearsPerParsec;
                 if (!double.IsFinite(value)) throw new InvalidDataException($"OpenNGC parallax '{this["Pax"]}' for {Name} produces a nonfinite distance.");
                 DistanceLightYears = value;
             }

@@ -267,7 +267,7 @@ internal static class DeepSkyView {
 				ImGui.TableNextColumn(); ImGui.SetNextItemWidth(-1);
 				control.UpdateMagnitude(style.MagnitudeCutoff);
 				// The cutoff is limited to -5..25 and shown with the cached two-decimal text.
-				changed |= KSA.ConsoleWidgets.SliderFloat(control.SliderId, ref style.MagnitudeCutoff, -5, 25, control.MagnitudeText, false);
+				changed |= KSA.ConsoleWidgets.SliderFloat(control.SliderId, ref style.MagnitudeCutoff, DeepSkySettings.MinMagnitudeCutoff, DeepSkySettings.MaxMagnitudeCutoff, control.MagnitudeText, false);
 				ImGui.TableNextColumn();
 				var rgb = new float3(style.Red, style.Green, style.Blue);
 				if (ImGui.ColorEdit3(control.ColorId, ref rgb, ImGuiColorEditFlags.NoInputs)) { style.Red = rgb.X; style.Green = rgb.Y; style.Blue = rgb.Z; changed = true; }

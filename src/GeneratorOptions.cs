@@ -63,5 +63,5 @@ public sealed class GeneratorOptions
     /// One parsec is 3.26156 light years, so 100 ly gives about 30.66 pc.
     /// </summary>
     public double ToParsecs(float value) =>
-        DistanceInLightYears ? value / 3.26156377695 : value;
+        DistanceInLightYears ? value / GameStarSpace.LightYearsPerParsec : value;
 }

@@ -487,8 +487,7 @@ namespace OhMyStars
             public List<string> ToLines(bool lightYears)
             {
                 string unit = lightYears ? "ly" : "pc";
-                // 3.26156377695 light years per parsec.
-                double scale = lightYears ? 3.26156377695 : 1.0;
+                double scale = lightYears ? GameStarSpace.LightYearsPerParsec : 1.0;
 
                 // The size line uses the binary layout: 8 header bytes plus 20 per star. For
                 // example, 100,000 stars → 2,000,008 bytes ≈ 1.91 MB.
@@ -1033,7 +1032,7 @@ namespace OhMyStars
         /// writes: mag 5, RA 8, Dec 9, distance 11, colour 40.
         /// </summary>
         public static string BuildCanonicalTomlManifest(
-            float magnitudeScale = 0.15f, bool distanceIsParallax = true,
+            float magnitudeScale = GeneratorOptions.DefaultMagnitudeScale, bool distanceIsParallax = true,
             float starScale = 8f, char delimiter = '|',
             float magnitudeOffset = 0.5f, float dimStart = 2f, float dimEnd = 0f,
             int raColumn = 8, int decColumn = 9, int magColumn = 5, int bvColumn = 40,
@@ -1080,7 +1079,7 @@ namespace OhMyStars
         public static string GenerateTomlManifest(
             string inputCsvPath,
             string outputTomlPath,
-            float magnitudeScale = 0.15f,
+            float magnitudeScale = GeneratorOptions.DefaultMagnitudeScale,
             bool distanceIsParallax = true,
             float starScale = 8.0f,
             float magnitudeOffset = 0.5f,
@@ -1130,7 +1129,7 @@ namespace OhMyStars
             string inputCsvPath,
             string outputDatPath,
             string outputTomlPath,
-            float magnitudeScale = 0.15f,
+            float magnitudeScale = GeneratorOptions.DefaultMagnitudeScale,
             bool distanceIsParallax = true,
             float magCutoff = 8.795f,
             float starScale = 8.0f,
@@ -1280,7 +1279,7 @@ namespace OhMyStars
         /// </summary>
         private static byte CalculateSizeAndAdjustColors(double mag, ref byte r, ref byte g, ref byte b)
         {
-            double scaleMax = Math.Pow(10.0, 0.6400000000000001);
+            double scaleMax = Math.Pow(10.0, 0.64);
             double scaleMin = Math.Pow(10.0, -2.72);
             double linearScale = Math.Pow(10.0, -0.4 * mag);
 
