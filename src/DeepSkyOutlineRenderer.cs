@@ -152,14 +152,14 @@ static class DeepSkyOutlineRenderer
                 // The same t0 and t1 applied to the world positions give the visible chord in
                 // space.
                 var edge = contour.Positions[j] - contour.Positions[i];
-                var be = contour.Positions[i] + edge * t0;
-                var bz = contour.Positions[i] + edge * t1;
+                var chordStart = contour.Positions[i] + edge * t0;
+                var chordEnd = contour.Positions[i] + edge * t1;
                 // The chord lies on the line through the two clip endpoints; check its start,
                 // middle and end against the visibility disk so an edge seen through its
                 // silhouette hole (both endpoints outside, chord plunging behind the body) is
                 // rejected instead of being drawn on top of the planet.
-                if (!StellariumRenderer.IsVisibleFromCamera(be) || !StellariumRenderer.IsVisibleFromCamera((be + bz) * 0.5) ||
-                    !StellariumRenderer.IsVisibleFromCamera(bz)) continue;
+                if (!StellariumRenderer.IsVisibleFromCamera(chordStart) || !StellariumRenderer.IsVisibleFromCamera((chordStart + chordEnd) * 0.5) ||
+                    !StellariumRenderer.IsVisibleFromCamera(chordEnd)) continue;
                 // Interpolation happens in clip space before the perspective divide, so the cut
                 // points stay on the projected edge.
                 var screenA = ToScreen(DeepSkyOutlineGeometry.ClipPoint.Lerp(a, b, t0).Ndc);

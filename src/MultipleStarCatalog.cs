@@ -54,7 +54,7 @@ internal sealed class MultipleStarCatalog
         }
 
         var byOmsGroup = new Dictionary<long, List<Star>>();
-        var approvedByOms = new HashSet<long>();
+        var seenOmsIds = new HashSet<long>();
         var stars = new Dictionary<long, Star>();
 
         while (!parser.EndOfData)
@@ -67,7 +67,7 @@ internal sealed class MultipleStarCatalog
             // The ID must be positive and unique. HashSet.Add returns false for a repeat.
             if (!long.TryParse(fields[columns["oms_id"]], out long omsId)
                 || omsId <= 0
-                || !approvedByOms.Add(omsId))
+                || !seenOmsIds.Add(omsId))
                 throw new InvalidDataException("Invalid or duplicate OMS ID.");
             string systemId = fields[columns["system_id"]];
             var star = new Star(fields, columns);
@@ -224,12 +224,12 @@ internal sealed class MultipleStarCatalog
             // The label is pushed away from its nearest neighbour. With one star, FirstOrDefault
             // falls back to the star itself, and that coincident case uses the golden angle (about
             // 137.5° per index) to spread labels.
-            PlotLabel parent = stars.Where((a, index) => index != i)
+            PlotLabel nearest = stars.Where((a, index) => index != i)
                 .OrderBy(other => Math.Pow(other.X - star.X, 2) + Math.Pow(other.Y - star.Y, 2))
                 .FirstOrDefault(star);
-            double preferredAngle = parent.X == star.X && parent.Y == star.Y
+            double preferredAngle = nearest.X == star.X && nearest.Y == star.Y
                 ? i * Math.PI * (3 - Math.Sqrt(5))
-                : Math.Atan2(star.Y - parent.Y, star.X - parent.X);
+                : Math.Atan2(star.Y - nearest.Y, star.X - nearest.X);
             LabelPosition best = default;
             double bestScore = double.PositiveInfinity;
             double bestOverlap = double.PositiveInfinity;
@@ -293,7 +293,7 @@ internal sealed class MultipleStarCatalog
         };
         // Tracks labels placed from coordinates and everything derived from them. It stays empty
         // unless the coordinate fallback runs, and it is reported through approximateLabels.
-        var directed = new HashSet<string>(StringComparer.Ordinal);
+        var approximated = new HashSet<string>(StringComparer.Ordinal);
         // Keep passing over the measures until a pass places nothing new. This lets a chain like
         // A>B then B>C resolve whatever order the measures are in. The primary is fixed at (0, 0),
         // in arcseconds.
@@ -303,25 +303,25 @@ internal sealed class MultipleStarCatalog
             solved = false;
             foreach (Measure measure in system.Measures)
             {
-                string? Reference = Endpoint(measure.Reference);
-                string? Companion = Endpoint(measure.Companion);
-                if (Reference is null || Companion is null || Reference == Companion
+                string? reference = Endpoint(measure.Reference);
+                string? companion = Endpoint(measure.Companion);
+                if (reference is null || companion is null || reference == companion
                     || measure.Theta is not { } theta || theta is < 0 or > 360 || measure.Rho is not > 0)
                     continue;
                 double radians = theta * Math.PI / 180;
                 // Theta is a position angle from north through east. For example, theta 90 and rho
                 // 2 give (East 2, North 0).
                 var relative = new Offset(measure.Rho.Value * Math.Sin(radians), measure.Rho.Value * Math.Cos(radians));
-                if (layout.TryGetValue(Reference, out Offset fromReference) && !layout.ContainsKey(Companion))
+                if (layout.TryGetValue(reference, out Offset fromReference) && !layout.ContainsKey(companion))
                 {
-                    layout[Companion] = new Offset(fromReference.East + relative.East, fromReference.North + relative.North);
-                    if (directed.Contains(Reference)) directed.Add(Companion);
+                    layout[companion] = new Offset(fromReference.East + relative.East, fromReference.North + relative.North);
+                    if (approximated.Contains(reference)) approximated.Add(companion);
                     solved = true;
                 }
-                else if (layout.TryGetValue(Companion, out Offset fromCompanion) && !layout.ContainsKey(Reference))
+                else if (layout.TryGetValue(companion, out Offset fromCompanion) && !layout.ContainsKey(reference))
                 {
-                    layout[Reference] = new Offset(fromCompanion.East - relative.East, fromCompanion.North - relative.North);
-                    if (directed.Contains(Companion)) directed.Add(Reference);
+                    layout[reference] = new Offset(fromCompanion.East - relative.East, fromCompanion.North - relative.North);
+                    if (approximated.Contains(companion)) approximated.Add(reference);
                     solved = true;
                 }
             }
@@ -335,13 +335,13 @@ internal sealed class MultipleStarCatalog
                     if (layout.ContainsKey(star.Label) || CoordinateOffset(system.Primary, star) is not { } offset)
                         continue;
                     layout[star.Label] = offset;
-                    directed.Add(star.Label);
+                    approximated.Add(star.Label);
                     solved = true;
                     break;
                 }
             }
         } while (solved);
-        approximateLabels?.UnionWith(directed);
+        approximateLabels?.UnionWith(approximated);
         return layout;
 
         // Exact labels win. Otherwise a group name resolves to one member.
@@ -492,11 +492,11 @@ internal sealed class MultipleStarCatalog
                 (float)star.Number("vx")!.Value,
                 (float)star.Number("vy")!.Value,
                 (float)star.Number("vz")!.Value);
-            var companionVelocity = new Vector3(
+            var primaryVelocity = new Vector3(
                 (float)primary.Number("vx")!.Value,
                 (float)primary.Number("vy")!.Value,
                 (float)primary.Number("vz")!.Value);
-            return (velocity - companionVelocity).Length();
+            return (velocity - primaryVelocity).Length();
         }
         static double? Movement(Star s, string pm) =>
             s.Number(pm) is { } value ? value / 1000 * s.Number("dist") * 4.74047 : null;

@@ -20,7 +20,7 @@ internal sealed class MultipleStarOrbits
 
     public static MultipleStarOrbits Load(string path)
     {
-        List<Orbit> ray = [];
+        List<Orbit> orbits = [];
         var records = 0;
         foreach (var line in File.ReadLines(path))
         {
@@ -61,7 +61,7 @@ internal sealed class MultipleStarOrbits
             // An unknown unit code gives 0, and the record is then dropped.
             var unit = S(114, 1) switch { "a" => 1.0, "m" => 0.001, "M" => 60.0, "u" => 0.000001, _ => 0.0 };
             if (unit == 0 || N(105, 9) is not > 0 || N(187, 8) is not (>= 0 and < 1) || N(125, 8) is not (>= 0 and <= 180) || N(143, 8) is not { } node || N(205, 8) is not { } peri || N(80, 12) is not > 0 || N(162, 12) is not { }) continue;
-            ray.Add(new(S(19, 10), reference, companion, N(105, 9)!.Value * unit, N(187, 8)!.Value, N(125, 8)!.Value, node, peri, (int)N(233, 1)!.Value, S(237, 8)));
+            orbits.Add(new(S(19, 10), reference, companion, N(105, 9)!.Value * unit, N(187, 8)!.Value, N(125, 8)!.Value, node, peri, (int)N(233, 1)!.Value, S(237, 8)));
 
             string S(int start, int length) => line.Substring(start, length).Trim();
             double? N(int start, int length) => double.TryParse(S(start, length), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? value : null;
@@ -70,7 +70,7 @@ internal sealed class MultipleStarOrbits
         if (records == 0) throw new InvalidDataException("ORB6 catalog contains no recognizable records.");
         // A pair occasionally appears in multiple ORB6 solution subrecords. Such
         // ambiguous pairs are dropped so that only unique solutions remain.
-        var unique = ray.GroupBy(o => (o.Wds, o.Reference, o.Companion)).Where(g => g.Count() == 1).Select(g => g.Single()).ToArray();
+        var unique = orbits.GroupBy(o => (o.Wds, o.Reference, o.Companion)).Where(g => g.Count() == 1).Select(g => g.Single()).ToArray();
         Console.WriteLine($"OhMyStars: ORB6 loaded {unique.Length} unique supported visual orbits from {records} records.");
         return new(unique);
     }
@@ -109,10 +109,10 @@ internal sealed class MultipleStarOrbits
 
     public static MultipleStarCatalog.Offset[] Sample(Orbit orbit, MultipleStarCatalog.Offset origin)
     {
-        var degrees = Math.PI / 180.0;
-        var node = orbit.Node * degrees;
-        var peri = orbit.Periastron * degrees;
-        var co = Math.Cos(orbit.Inclination * degrees);
+        var radiansPerDegree = Math.PI / 180.0;
+        var node = orbit.Node * radiansPerDegree;
+        var peri = orbit.Periastron * radiansPerDegree;
+        var co = Math.Cos(orbit.Inclination * radiansPerDegree);
         var a11 = Math.Cos(node) * Math.Cos(peri) - Math.Sin(node) * Math.Sin(peri) * co;
         var a12 = -Math.Cos(node) * Math.Sin(peri) - Math.Sin(node) * Math.Cos(peri) * co;
         var a21 = Math.Sin(node) * Math.Cos(peri) + Math.Cos(node) * Math.Sin(peri) * co;

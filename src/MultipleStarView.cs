@@ -274,10 +274,10 @@ internal static class MultipleStarView
             Targets.Clear();
             OhMyStarsWindow.SaveSettings();
         }
-        var excludeInformational = ExcludeVisual;
-        if (ImGui.Checkbox("Exclude Visual Entries", ref excludeInformational))
+        var excludeVisual = ExcludeVisual;
+        if (ImGui.Checkbox("Exclude Visual Entries", ref excludeVisual))
         {
-            ExcludeVisual = excludeInformational;
+            ExcludeVisual = excludeVisual;
             Targets.Clear();
             OhMyStarsWindow.SaveSettings();
         }
@@ -396,9 +396,9 @@ internal static class MultipleStarView
         var firstX = ImGui.GetCursorPosX();
         // This reserves room at the left of each row for the visibility checkbox plus a two-space
         // gap.
-        var arrowOffset = ImGui.GetFrameHeight() + ImGui.CalcTextSize("  ").X;
+        var checkboxOffset = ImGui.GetFrameHeight() + ImGui.CalcTextSize("  ").X;
         var spaceWidth = ImGui.CalcTextSize("  ").X;
-        var columnX = firstX + arrowOffset;
+        var columnX = firstX + checkboxOffset;
         foreach (var i in indices)
         {
             if (i > 0) ImGui.SameLine(0);
@@ -433,7 +433,7 @@ internal static class MultipleStarView
                 if (ImGui.Checkbox($"##MultiVisible{star.Id}", ref visible)) ComponentVisibility[star.Id] = visible;
                 ImGui.SameLine(0);
             }
-            var cellX = firstX + arrowOffset;
+            var cellX = firstX + checkboxOffset;
             var firstCellInRow = true;
             foreach (var i in indices)
             {
@@ -632,13 +632,13 @@ internal static class MultipleStarView
             draw.AddCircleFilled(item.Position, item.Radius, Color(item.Star));
             draw.AddText(origin + new float2(placements[i].X, placements[i].Y), new ImColor8(240, 240, 240, 255), item.Star.Label);
         }
-        if (MultipleStarCatalog.PlotScaleBar(extent, size, _zoom) is (var scaleSeconds, var surveyLength))
+        if (MultipleStarCatalog.PlotScaleBar(extent, size, _zoom) is (var scaleSeconds, var scalePixels))
         {
             var scaleText = $"{scaleSeconds.ToString("G", System.Globalization.CultureInfo.InvariantCulture)} {(scaleSeconds == 1 ? "arcsecond" : "arcseconds")}";
             var labelSize = ImGui.CalcTextSize(scaleText);
             var bottomLeft = origin + new float2(12, size - labelSize.Y - 22);
             var lineStart = bottomLeft + new float2(0, 4);
-            var lineEnd = lineStart + new float2((float)surveyLength, 0);
+            var lineEnd = lineStart + new float2((float)scalePixels, 0);
             var color = new ImColor8(220, 225, 235, 255);
             draw.AddLine(lineStart, lineEnd, color, 1);
             draw.AddLine(lineStart - new float2(0, 4), lineStart + new float2(0, 4), color, 1);
@@ -704,9 +704,9 @@ internal static class MultipleStarView
         var viewport = (ImGuiViewport*)ImGui.GetMainViewport();
         var viewportMin = viewport == null ? new float2() : viewport->Pos;
         var viewportSize = viewport == null ? ImGui.GetIO().DisplaySize : viewport->Size;
-        // This is the viewport's centre point, not its corner. For example, Pos (0,0) with size
+        // This is the viewport's centre point. For example, Pos (0,0) with size
         // 1920x1080 gives (960,540). It is the circle centre for the center-radius test.
-        var viewportMax = viewportMin + viewportSize * 0.5f;
+        var viewportCenter = viewportMin + viewportSize * 0.5f;
         foreach (var m in EligibleMarkers)
         {
             var id = m.Id;
@@ -724,7 +724,7 @@ internal static class MultipleStarView
             if (!camera.IsPointWithinFov(ego) || !StellariumRenderer.IsVisibleFromCamera(ego)) continue;
             var p = StellariumRenderer.EgoToOverlayScreen(camera, ego);
             if (LimitRingsToCenter && !MultipleStarCatalog.IsWithinCenterRadius(p.X,
-                p.Y, viewportMax.X, viewportMax.Y, viewportSize.Y, RingRadiusPercent)) continue;
+                p.Y, viewportCenter.X, viewportCenter.Y, viewportSize.Y, RingRadiusPercent)) continue;
             // The target is added before the selected check, so the selected system stays pickable
             // even though it is not ringed.
             Targets.Add(new MultipleStarCatalog.Target(id, p.X, p.Y));

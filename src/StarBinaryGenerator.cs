@@ -577,7 +577,7 @@ namespace OhMyStars
             int colBayer = columns.Bayer;
             int colCon = columns.Con;
             var raUnit = columns.RaUnit;
-            int colRaForDec = columns.Ra;
+            int colRa = columns.Ra;
             int colDec = columns.Dec;
             bool decInRadians = columns.DecInRadians;
             int colX = columns.X;
@@ -731,7 +731,7 @@ namespace OhMyStars
                 }
 
                 Brutal.Numerics.double3 direction;
-                if (hasRaDec && TryParseDouble(cols, colRaForDec, out double raValue) && TryParseDouble(cols, colDec, out double decValue))
+                if (hasRaDec && TryParseDouble(cols, colRa, out double raValue) && TryParseDouble(cols, colDec, out double decValue))
                 {
                     // Guess treats values up to 24 as hours and larger ones as degrees.
                     double raRad = raUnit switch
@@ -1103,14 +1103,14 @@ namespace OhMyStars
                 // Also writes a copy beside the input, named like it with a .toml extension,
                 // unless that is the output path. The copy is skipped when its folder doesn't
                 // exist, and any failure there is ignored.
-                string binSidecar = Path.ChangeExtension(inputCsvPath, ".toml");
-                if (!string.Equals(binSidecar, outputTomlPath, StringComparison.OrdinalIgnoreCase))
+                string csvSidecar = Path.ChangeExtension(inputCsvPath, ".toml");
+                if (!string.Equals(csvSidecar, outputTomlPath, StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
-                        string? binDir = Path.GetDirectoryName(binSidecar);
-                        if (string.IsNullOrWhiteSpace(binDir) || Directory.Exists(binDir))
-                            File.WriteAllText(binSidecar, toml, Encoding.UTF8);
+                        string? sidecarDir = Path.GetDirectoryName(csvSidecar);
+                        if (string.IsNullOrWhiteSpace(sidecarDir) || Directory.Exists(sidecarDir))
+                            File.WriteAllText(csvSidecar, toml, Encoding.UTF8);
                     }
                     catch
                     {

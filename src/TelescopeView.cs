@@ -100,7 +100,7 @@ internal static partial class TelescopeView
     /// <summary>
     /// Invariant "0.##" formatting: 0.75 gives "0.75x", 1 gives "1x", 1.5 gives "1.5x".
     /// </summary>
-    internal static string el(int index) =>
+    internal static string ViewportSizeLabel(int index) =>
         ViewportSizeMultipliers[index].ToString("0.##", CultureInfo.InvariantCulture) + "x";
 
     // Square viewport side in pixels for the current viewport-size multiplier.
@@ -403,12 +403,12 @@ internal static partial class TelescopeView
             ImGui.EndCombo();
         }
 
-        if (ImGui.BeginCombo("Viewport size", el(_viewportSizeIndex)))
+        if (ImGui.BeginCombo("Viewport size", ViewportSizeLabel(_viewportSizeIndex)))
         {
             for (int i = 0; i < ViewportSizeMultipliers.Length; i++)
             {
                 // A live viewport is resized only on an actual change of selection.
-                if (ImGui.Selectable(el(i), i == _viewportSizeIndex) && _viewportSizeIndex != i)
+                if (ImGui.Selectable(ViewportSizeLabel(i), i == _viewportSizeIndex) && _viewportSizeIndex != i)
                 {
                     _viewportSizeIndex = i;
                     if (ViewportRegistry.TryGetOwned(Owner, out IGameViewport? owned))
@@ -570,9 +570,9 @@ internal static partial class TelescopeView
         {
             double3 selfShifted = GameStarSpace.Shift(
                 new double3(star.Direction.X, star.Direction.Y, star.Direction.Z),
-                star.InverseParsecs, observer, out bool over);
+                star.InverseParsecs, observer, out bool hidden);
             // Stars flagged by Shift are skipped along with those outside the cone.
-            if (over || double3.Dot(selfShifted, forward) < minDot)
+            if (hidden || double3.Dot(selfShifted, forward) < minDot)
                 continue;
 
             float2 screen = camera.EgoToScreen(selfShifted * skyDistance, true);
