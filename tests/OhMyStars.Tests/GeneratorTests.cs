@@ -4,7 +4,7 @@ using Xunit;
 
 namespace OhMyStars.Tests;
 
-/// <summary>The star binary generator's public calls (job 10) on small catalogs written to a temp folder.</summary>
+/// <summary>The star binary generator's public calls on small catalogs written to a temp folder.</summary>
 public sealed class GeneratorTests : IDisposable
 {
     // HYG-style rows: Sol (dropped and re-added last), three stars brighter than the default 8.795

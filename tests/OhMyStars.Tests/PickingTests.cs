@@ -24,7 +24,7 @@ public class PickingTests
 
     private static bool OnScreen(float2 p) => p.X is >= 0 and <= 1920 && p.Y is >= 0 and <= 1080;
 
-    // Job 5: a click in the sky selects by the display shown; empty sky and the picker off change nothing.
+    // A click in the sky selects by the display shown; empty sky and the picker off change nothing.
     [Fact]
     public void ClickInTheSkySelectsTheStarPrimaryOrObjectOfTheDisplayShown()
     {
@@ -74,7 +74,7 @@ public class PickingTests
         Assert.Equal(36850, OhMyStarsWindow.SelectedOmsId);
     }
 
-    // Job 11: the boundary lines are drawn in view and none when every point is behind the camera.
+    // The boundary lines are drawn in view and none when every point is behind the camera.
     [Fact]
     public void BoundaryLinesAreDrawnForAConstellationInViewAndNoneLookingAway()
     {
@@ -87,7 +87,7 @@ public class PickingTests
             Assert.Empty(Lines);
     }
 
-    // Job 12: the controlled vehicle in the camera's space.
+    // The controlled vehicle in the camera's space.
     [Fact]
     public void TryVehicleToEgoGivesTheVehicleRelativeToTheCamera()
     {
