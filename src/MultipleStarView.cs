@@ -482,7 +482,7 @@ internal static class MultipleStarView
     /// Returns "" for absent values so callers can filter on Length. Trim removes the padding when
     /// the label or unit is empty, e.g. Field("", "5") gives "5".
     /// </summary>
-    private static string Field(string label, string? value, string unit = "")
+    internal static string Field(string label, string? value, string unit = "")
     {
         if (string.IsNullOrWhiteSpace(value) || value.Equals("unknown", StringComparison.OrdinalIgnoreCase) ||
             value.Equals("U", StringComparison.OrdinalIgnoreCase)) return "";

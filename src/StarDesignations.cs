@@ -121,13 +121,8 @@ internal static class StarDesignations
     }
 
     /// <summary>
-    /// Mirrors the Multi view's fields: blank, "unknown" and "U" count as absent and give "".
+    /// The Multi view's field rule on the trimmed value: blank, "unknown" and "U" count as absent
+    /// and give "".
     /// </summary>
-    private static string Present(string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value) || value.Trim().Equals("unknown", StringComparison.OrdinalIgnoreCase) ||
-            value.Trim().Equals("U", StringComparison.OrdinalIgnoreCase))
-            return "";
-        return value.Trim();
-    }
+    private static string Present(string? value) => MultipleStarView.Field("", value?.Trim());
 }
